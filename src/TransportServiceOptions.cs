@@ -1,0 +1,7 @@
+namespace WelneNex.InfrastructureServices
+{
+    public class TransportServiceOptions
+    {
+        public bool AutoConnection { get; set; }
+    }
+}
