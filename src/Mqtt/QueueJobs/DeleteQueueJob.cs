@@ -1,5 +1,5 @@
 using System;
-using WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
+using static WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
 using RabbitMQ.Client;
 using System.Threading.Tasks;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
+using static WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
 using RabbitMQ.Client;
 
 namespace WelneNex.InfrastructureServices.Mqtt.QueueJobs

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
+using static WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
 using RabbitMQ.Client;
 
 namespace WelneNex.InfrastructureServices.Mqtt.QueueJobs

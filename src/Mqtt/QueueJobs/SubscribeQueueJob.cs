@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using GaltaNorGatewayClient.Domain;
-using WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
+using static WelneNex.InfrastructureServices.Messaging.AsyncMessagingClient;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
 
