@@ -58,9 +58,10 @@ namespace WelneNex.InfrastructureServices.Tests
         [Fact]
         public void SendAndListen_DeliverDecryptedToTheHandlerOfEachAddressOnly()
         {
-            string first = NewAddress(), second = NewAddress();
+            string first = NewAddress(), second = NewAddress(), early = NewAddress();
             var atFirst = new BlockingCollection<string>();
             var atSecond = new BlockingCollection<string>();
+            var atEarly = new BlockingCollection<string>();
             using (var listener = new MessagingTransportService(Info(), new EncryptDescryptService()))
             using (var sender = new MessagingTransportService(Info(), new EncryptDescryptService()))
             {
@@ -75,6 +76,11 @@ namespace WelneNex.InfrastructureServices.Tests
                 Thread.Sleep(500);
                 Assert.Empty(atFirst);
                 Assert.Empty(atSecond);
+
+                // The publish declares the queue, so a message sent before anyone listens is kept.
+                sender.SendMessage(early, "before listening");
+                listener.ListenOnMessages(early, atEarly.Add);
+                Assert.Equal("before listening", Take(atEarly));
             }
         }
 

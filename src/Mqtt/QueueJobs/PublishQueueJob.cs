@@ -13,6 +13,8 @@ namespace WelneNex.InfrastructureServices.Mqtt.QueueJobs
 
         public override void Execute(IModel channel)
         {
+            base.Execute(channel);
+
             Trace.TraceInformation("PublishQueueJob - BasicPublish ...");
             channel.BasicPublish("", _item.Queue, null, _item.Message);
 
