@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Threading.Tasks;
 using GaltaNorGateway.Domain.Wcf.InvocationData;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
@@ -20,10 +21,10 @@ namespace WelneNex.InfrastructureServices.Tests
         private static readonly int Port = int.Parse(Environment.GetEnvironmentVariable("BROKER_PORT"));
         private static readonly X509Certificate2 BrokerCertificate = new X509Certificate2(Environment.GetEnvironmentVariable("BROKER_CERT"));
 
-        private static MessagingConnectionInfo Info(int port = 0, X509Certificate2[] expected = null)
+        private static MessagingConnectionInfo Info(int port = 0, X509Certificate2[] expected = null, bool passive = false)
         {
             return new MessagingConnectionInfo("localhost", port == 0 ? Port : port, Guid.NewGuid().ToString("N"),
-                                               "guest", "guest", expected ?? new[] { BrokerCertificate });
+                                               "guest", "guest", expected ?? new[] { BrokerCertificate }, passive);
         }
 
         private static string NewAddress() => "test-" + Guid.NewGuid().ToString("N");
@@ -139,19 +140,26 @@ namespace WelneNex.InfrastructureServices.Tests
         }
 
         [Fact]
-        public void DeleteTopic_RemovesTheSubscribedQueue()
+        public void DeleteTopic_RemovesTheSubscribedQueueAndFailsAfterStop()
         {
             var queue = NewAddress();
-            var info = Info();
+            var info = Info(passive: true);
             using (var client = new AsyncMessagingClient(() => info))
             {
                 client.StartWithExplicitConnect(info.ClientId);
+                // The passive declare of the missing queue fails the publish, and the broker closes
+                // the channel; the jobs after it still run.
+                Assert.Throws<AggregateException>(() => client.Publish(new PublishData(queue, new byte[0], TimeSpan.MaxValue)));
                 client.Subscribe(new SubscribeData(queue, TimeSpan.MaxValue));
                 Assert.True(QueueExists(queue));
 
                 client.DeleteTopic(queue);
 
                 Assert.False(QueueExists(queue));
+
+                client.Stop();
+                var afterStop = Task.Run(() => client.DeleteTopic(queue));
+                Assert.Throws<AggregateException>(() => afterStop.Wait(TimeSpan.FromSeconds(20)));
             }
         }
 

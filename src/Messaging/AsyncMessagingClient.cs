@@ -188,6 +188,8 @@ namespace WelneNex.InfrastructureServices.Messaging
             TraceInfo("AsyncMessagingClient.Stop called");
 
             _cts.Cancel();
+            // Adding a job after Stop throws instead of leaving its caller waiting for no worker.
+            _operationsQueue.CompleteAdding();
 
             lock (_processingThreadLock)
             {
@@ -203,6 +205,12 @@ namespace WelneNex.InfrastructureServices.Messaging
                 else
                 {
                     Trace.TraceInformation("Processing thread not started");
+                }
+
+                // Jobs still queued when the worker ended fail instead of blocking their callers.
+                while (_operationsQueue.TryTake(out var job))
+                {
+                    job.SetException(new OperationCanceledException("Stopped"));
                 }
             }
 
@@ -239,7 +247,8 @@ namespace WelneNex.InfrastructureServices.Messaging
         {
             var tc = new TaskCompletionSource<object>();
             _operationsQueue.Add(new DeleteQueueJob(topic, tc));
-            // Waits with no timeout, so this blocks until the worker has handled the job.
+            // Waits with no timeout, so this blocks until the worker has handled the job or Stop has
+            // failed it.
             tc.Task.Wait();
         }
 
@@ -367,6 +376,7 @@ namespace WelneNex.InfrastructureServices.Messaging
                     {
                         if (connectionObject.IsConnectRequired)
                         {
+                            connectionObject.Dispose();
                             connectionObject = InternalConnect();
                         }
 
@@ -395,6 +405,11 @@ namespace WelneNex.InfrastructureServices.Messaging
 
                                 try
                                 {
+                                    if (connectionObject.IsConnectRequired)
+                                    {
+                                        connectionObject.Dispose();
+                                        connectionObject = InternalConnect();
+                                    }
                                     job.Execute(connectionObject.Channel);
                                     jobDone = true;
                                     ex = null;
@@ -555,8 +570,7 @@ namespace WelneNex.InfrastructureServices.Messaging
 
             public ConnectionObject(IConnection connection, IModel channel)
             {
-                // Both must be null (not yet connected) or both set; IsConnectRequired checks only
-                // the connection.
+                // Both must be null (not yet connected) or both set.
                 if ((connection == null) ^ (channel == null))
                 {
                     throw new ArgumentException("Conneciton and channel must be at the same time both null or non-null");
@@ -569,7 +583,9 @@ namespace WelneNex.InfrastructureServices.Messaging
             public IConnection Connection => _connection;
             public IModel Channel => _channel;
 
-            public bool IsConnectRequired => Connection == null;
+            // Also true when the broker has closed the channel for a channel error and the connection
+            // stays open: automatic recovery restores a channel only with its connection.
+            public bool IsConnectRequired => Connection == null || (Channel.IsClosed && Connection.IsOpen);
 
             public void Dispose()
             {
