@@ -174,6 +174,8 @@ namespace WelneNex.InfrastructureServices.Tests
             service.Dispose();
 
             Assert.False(QueueExists(address));
+
+            new MessagingTransportService(Info(), new EncryptDescryptService(), false).Dispose();
         }
     }
 }

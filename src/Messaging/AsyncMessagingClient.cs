@@ -560,7 +560,7 @@ namespace WelneNex.InfrastructureServices.Messaging
 
         private void TraceInfo(string trace)
         {
-            Trace.TraceInformation("[" + _connectionInfo.Host + "] " + trace);
+            Trace.TraceInformation("[" + _connectionInfo?.Host + "] " + trace);
         }
 
         private class ConnectionObject : IDisposable
