@@ -167,6 +167,7 @@ namespace WelneNex.InfrastructureServices
             lock (_lock)
             {
                 Trace.TraceInformation(traceId + "-CS:Listening to: '" + address + "'");
+                _subscriptions.TryGetValue(address, out var previousAction);
                 _subscriptions[address] = messageAction;
                 try
                 {
@@ -176,7 +177,14 @@ namespace WelneNex.InfrastructureServices
                 }
                 catch (Exception)
                 {
-                    _subscriptions.Remove(address);
+                    if (previousAction != null)
+                    {
+                        _subscriptions[address] = previousAction;
+                    }
+                    else
+                    {
+                        _subscriptions.Remove(address);
+                    }
                     throw;
                 }
                 Trace.TraceInformation(traceId + "-CS:Listening done");

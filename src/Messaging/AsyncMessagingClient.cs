@@ -123,6 +123,7 @@ namespace WelneNex.InfrastructureServices.Messaging
                 // again.
                 if (_cts.IsCancellationRequested)
                 {
+                    co?.Dispose();
                     return;
                 }
 
