@@ -33,7 +33,7 @@ namespace WelneNex.InfrastructureServices.Messaging
         private BlockingCollection<IQueueJob> _operationsQueue = new BlockingCollection<IQueueJob>();
         private ConnectionFactory _amqpFactory;
 
-        private string _cliendId;
+        private string _clientId;
 
         private Thread _processingThread;
         
@@ -60,11 +60,11 @@ namespace WelneNex.InfrastructureServices.Messaging
 
             TraceInfo("MESSAGING StartWithAutoReconnecting called: " + clientId);
 
-            // Initialize has just set _cliendId from the provider, so clientId is used only when
+            // Initialize has just set _clientId from the provider, so clientId is used only when
             // the provider gave null.
-            if (_cliendId == null)
+            if (_clientId == null)
             {
-                _cliendId = clientId;
+                _clientId = clientId;
             }
 
             StartProcessingThread();
@@ -82,9 +82,9 @@ namespace WelneNex.InfrastructureServices.Messaging
 
             TraceInfo("MESSAGING Connect(explicit) called: " + clientId);
 
-            if (_cliendId == null)
+            if (_clientId == null)
             {
-                _cliendId = clientId;
+                _clientId = clientId;
             }
 
             StartProcessingThread(true);
@@ -279,7 +279,7 @@ namespace WelneNex.InfrastructureServices.Messaging
         {
             var ci = _connectionInfoProvider();
 
-            _cliendId = ci.ClientId;
+            _clientId = ci.ClientId;
             _connectionInfo = ci;
 
             // Logs a liveness line about once per second until Stop cancels the token.
@@ -318,7 +318,7 @@ namespace WelneNex.InfrastructureServices.Messaging
 
             // Heartbeat interval in seconds; together with automatic recovery it lets the library
             // restore a dropped connection without the worker reconnecting.
-            factory.RequestedHeartbeat = DefaultHeatbeatSec;
+            factory.RequestedHeartbeat = DefaultHeartbeatSec;
             factory.AutomaticRecoveryEnabled = true;
 
             Trace.TraceInformation($"factory.RequestedHeartbeat={factory.RequestedHeartbeat}");
@@ -361,7 +361,7 @@ namespace WelneNex.InfrastructureServices.Messaging
             }
         }
 
-        const int DefaultHeatbeatSec = 15;
+        const int DefaultHeartbeatSec = 15;
 
         private void ProcessingThreadJobImpl(object state)
         {
