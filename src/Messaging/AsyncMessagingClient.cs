@@ -594,8 +594,8 @@ namespace WelneNex.InfrastructureServices.Messaging
                 var channelToClose = Interlocked.Exchange(ref _channel, null);
                 var connectionToClose = Interlocked.Exchange(ref _connection, null);
 
-                ((IDisposable) channelToClose)?.Dispose();
-                ((IDisposable) connectionToClose)?.Dispose();
+                channelToClose?.Dispose();
+                connectionToClose?.Dispose();
             }
         }
 
