@@ -35,7 +35,7 @@ namespace WelneNex.InfrastructureServices
         {
         }
 
-        private readonly CancellationTokenSource _cancellationToken = new CancellationTokenSource();
+        private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
         public MessagingTransportService(MessagingConnectionInfo connectionInfo, EncryptDescryptService encryptDescryptService, bool autoConnection )
         {
@@ -44,7 +44,7 @@ namespace WelneNex.InfrastructureServices
             _connectionInfo = connectionInfo;
             _encryptDescryptService = encryptDescryptService;
             _client = new GatewayClientFactory().Build(new ClientSettings(
-                _cancellationToken.Token,
+                _cancellationTokenSource.Token,
                 new ConnectionData(
                     connectionInfo.ClientId,
                     connectionInfo.Host,
@@ -55,7 +55,7 @@ namespace WelneNex.InfrastructureServices
                 connectionInfo.HearbeatAddress,
                 Encoding.UTF8.GetBytes("Heartbeat")));
 
-            _client.OnMessagingMsgPublishReceived += _client_MqttMsgPublishReceived;
+            _client.OnMessagingMsgPublishReceived += _client_OnMessagingMsgPublishReceived;
 
             if (autoConnection)
             {
@@ -91,7 +91,7 @@ namespace WelneNex.InfrastructureServices
         }
 
 
-        private void _client_MqttMsgPublishReceived(MsgPublishEventArgs e)
+        private void _client_OnMessagingMsgPublishReceived(MsgPublishEventArgs e)
         {
             Action<string> handler = null;
             var traceId = Guid.NewGuid().ToString("N");
@@ -107,7 +107,7 @@ namespace WelneNex.InfrastructureServices
 
             if (handler != null)
             {
-                var someThread = new Thread(() =>
+                var handlerThread = new Thread(() =>
                 {
                     try
                     {
@@ -126,7 +126,7 @@ namespace WelneNex.InfrastructureServices
 
 
                 Trace.TraceInformation("Starting transport thread...");
-                someThread.Start();
+                handlerThread.Start();
                 Trace.TraceInformation("Starting transport thread end");
             }
             else
@@ -141,8 +141,8 @@ namespace WelneNex.InfrastructureServices
         public void Dispose()
         {
             Trace.TraceInformation("MqttTransportService.Dispose()");
-            _cancellationToken.Cancel();
-            _cancellationToken.Dispose();
+            _cancellationTokenSource.Cancel();
+            _cancellationTokenSource.Dispose();
             _client?.Dispose();
             _subscriptions = new Dictionary<string, Action<string>>(); // We decouple back Handlers, the event handling of this transport is now complete
         }
