@@ -61,10 +61,10 @@ namespace WelneNex.InfrastructureServices.Security
                         {
                             using (var deflateStream = new DeflateStream(cryptoStream, CompressionMode.Decompress))
                             {
-                                using (var expendedDataStream = new MemoryStream())
+                                using (var expandedDataStream = new MemoryStream())
                                 {
-                                    deflateStream.CopyTo(expendedDataStream);
-                                    return expendedDataStream.ToArray();
+                                    deflateStream.CopyTo(expandedDataStream);
+                                    return expandedDataStream.ToArray();
                                 }
                             }
                         }
