@@ -31,7 +31,7 @@ namespace WelneNex.InfrastructureServices.Security
                             {
                                 cryptoStream.Write(plainTextBytes, 0, plainTextBytes.Length);
                                 cryptoStream.FlushFinalBlock();
-                                var cipherTextBytes = saltStringBytes.Concat(ivStringBytes).ToArray().Concat(memoryStream.ToArray()).ToArray();
+                                var cipherTextBytes = saltStringBytes.Concat(ivStringBytes).Concat(memoryStream.ToArray()).ToArray();
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return cipherTextBytes;
@@ -43,10 +43,9 @@ namespace WelneNex.InfrastructureServices.Security
         }
         public string Decrypt(byte[] cipherBytes, string passPhrase)
         {
-            var cipherTextBytesWithSaltAndIv = cipherBytes;
-            var saltStringBytes = cipherTextBytesWithSaltAndIv.Take(Keysize / 8).ToArray();
-            var ivStringBytes = cipherTextBytesWithSaltAndIv.Skip(Keysize / 8).Take(Keysize / 8).ToArray();
-            var cipherTextBytes = cipherTextBytesWithSaltAndIv.Skip((Keysize / 8) * 2).Take(cipherTextBytesWithSaltAndIv.Length - ((Keysize / 8) * 2)).ToArray();
+            var saltStringBytes = cipherBytes.Take(Keysize / 8).ToArray();
+            var ivStringBytes = cipherBytes.Skip(Keysize / 8).Take(Keysize / 8).ToArray();
+            var cipherTextBytes = cipherBytes.Skip((Keysize / 8) * 2).Take(cipherBytes.Length - ((Keysize / 8) * 2)).ToArray();
             using (var password = new Rfc2898DeriveBytes(passPhrase, saltStringBytes, DerivationIterations))
             {
                 var keyBytes = password.GetBytes(Keysize / 8);
