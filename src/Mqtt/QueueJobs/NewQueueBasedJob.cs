@@ -26,9 +26,9 @@ namespace WelneNex.InfrastructureServices.Mqtt.QueueJobs
                 _declareQueue =
                     channel => channel.QueueDeclare(_item.Queue, false, false, true,
                         declareArgs);
-                    // HINT: The __queue ArgsX-message-ttl seems not to affect the topic binding
-                    // while working with a redundant private queue so we can keep the the time-to-live here.
-                    // Be carefully with assumptions while using load-balance based queues.
+                    // HINT: The queue argument x-message-ttl seems not to affect the topic binding
+                    // while working with a redundant private queue, so we can keep the time-to-live here.
+                    // Be careful with assumptions while using load-balance based queues.
             }
 
         }
